@@ -62,7 +62,9 @@ namespace Jigglr.Platform
         public void Dispose()
         {
             Unregister();
-            DestroyHandle();
+            // Mono's DestroyHandle takes every window for a control's and throws for a plain
+            // NativeWindow; the window then stays until the process ends, which follows.
+            try { DestroyHandle(); } catch (InvalidCastException) { }
         }
     }
 }
