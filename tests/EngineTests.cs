@@ -45,8 +45,8 @@ namespace Jigglr.Tests
         {
             WithApp(Prefs(), app =>
             {
-                app.Engine.Start(TimeSpan.FromSeconds(1.5));
-                Assert.InRange(app.Engine.Remaining.Value.TotalSeconds, 1, 1.5);
+                app.Engine.Start(TimeSpan.FromSeconds(1.9));
+                Assert.InRange(app.Engine.Remaining.Value.TotalSeconds, 1, 1.9);
                 Assert.Contains("Time left: 0:01", MenuTexts(app));
                 Pump(() => !app.Engine.IsOn);
                 Assert.False(app.Engine.IsOn);

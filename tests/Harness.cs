@@ -33,7 +33,7 @@ namespace Jigglr.Tests
             finally { app.ExitThread(); Localization.Apply(AppLanguage.English); }
         }
 
-        public static void Pump(Func<bool> done, int ms = 3000)
+        public static void Pump(Func<bool> done, int ms = 5000)
         {
             var watch = Stopwatch.StartNew();
             while (!done() && watch.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(5); }

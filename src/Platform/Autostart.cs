@@ -23,32 +23,27 @@ namespace Jigglr.Platform
         }
 
         /// <summary>Points sign-in start at the running exe, or removes it; false when that fails.</summary>
-        public static bool SetEnabled(bool on)
+        public static bool SetEnabled(bool on) => Write(on ? Application.ExecutablePath : null);
+
+        /// <summary>When sign-in start is on, points it at exe, or at the running exe.</summary>
+        public static void RefreshPathIfEnabled(string? exe = null)
+        {
+            if (IsEnabled) Write(exe ?? Application.ExecutablePath);
+        }
+
+        /// <summary>Writes the value for exe, or deletes it when exe is null.</summary>
+        static bool Write(string? exe)
         {
             try
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(RunKey))
                 {
-                    if (on) key.SetValue(ValueName, Command(Application.ExecutablePath));
+                    if (exe != null) key.SetValue(ValueName, "\"" + exe + "\" --autostart");
                     else key.DeleteValue(ValueName, false);
                 }
                 return true;
             }
             catch (Exception) { return false; }
         }
-
-        /// <summary>When sign-in start is on, points it at exe, or at the running exe.</summary>
-        public static void RefreshPathIfEnabled(string? exe = null)
-        {
-            if (!IsEnabled) return;
-            try
-            {
-                using (var key = Registry.CurrentUser.CreateSubKey(RunKey))
-                    key.SetValue(ValueName, Command(exe ?? Application.ExecutablePath));
-            }
-            catch (Exception) { }
-        }
-
-        static string Command(string exe) => "\"" + exe + "\" --autostart";
     }
 }
