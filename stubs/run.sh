@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Runs the command it is given with the stand-ins for Windows loaded (see README): builds them into
-# stubs/out when missing, then sets LD_LIBRARY_PATH and LD_PRELOAD (libuser32.so for user32.dll and
-# kernel32.dll) and MONO_PATH (the System.Windows.Forms.dll that reports mains power).
+# stubs/out when missing (libuser32.so also when user32.c is newer), then sets LD_LIBRARY_PATH and
+# LD_PRELOAD (libuser32.so for user32.dll and kernel32.dll) and MONO_PATH (the
+# System.Windows.Forms.dll that reports mains power).
 # With --temp-home first, HOME is a new temporary folder, so nothing touches the real profile;
 # NuGet keeps using the real package folder.
 set -euo pipefail
@@ -9,8 +10,8 @@ stubs=$(cd "$(dirname "$0")" && pwd)
 out=$stubs/out
 mkdir -p "$out/mono"
 
-if [ ! -f "$out/libuser32.so" ]; then
-  gcc -shared -fPIC -O2 -Wall -o "$out/libuser32.so" "$stubs/user32.c"
+if [ ! -f "$out/libuser32.so" ] || [ "$stubs/user32.c" -nt "$out/libuser32.so" ]; then
+  gcc -shared -fPIC -O2 -Wall -o "$out/libuser32.so" "$stubs/user32.c" -lX11 -lXtst -lXss -lXRes -lpthread
 fi
 if [ ! -f "$out/mono/System.Windows.Forms.dll" ]; then
   dotnet run --project "$stubs/PowerStatus" -- \

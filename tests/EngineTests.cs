@@ -41,6 +41,38 @@ namespace Jigglr.Tests
         }
 
         [Fact]
+        public void ShortcutPressSwitchesOn()
+        {
+            WithApp(Prefs(), app =>
+            {
+                var keys = new[] { Keys.ControlKey, Keys.Menu, Keys.J };
+                foreach (var key in keys) keybd_event((byte)key, 0, 0, UIntPtr.Zero);
+                foreach (var key in keys.Reverse()) keybd_event((byte)key, 0, KeyUp, UIntPtr.Zero);
+                Pump(() => app.Engine.IsOn);
+                Assert.True(app.Engine.IsOn);
+            });
+        }
+
+        [Fact]
+        public void InputPostponesTheActionUntilTheUserIsIdle()
+        {
+            var prefs = Prefs();
+            prefs.Mode = KeepAwakeMode.Invisible;
+            prefs.StartDelay = 1;
+            prefs.MoveInterval = 5;
+            prefs.NaturalVariation = false;
+            WithApp(prefs, app =>
+            {
+                app.Engine.Start(null);
+                InputSimulator.SilentKeyPress(); // reaches the X display as the user's own input
+                Pump(() => app.Engine.LastAction != null, 2500);
+                Assert.Null(app.Engine.LastAction);
+                Pump(() => app.Engine.LastAction != null, 6000);
+                Assert.NotNull(app.Engine.LastAction);
+            });
+        }
+
+        [Fact]
         public void TimedSessionsEndByThemselves()
         {
             WithApp(Prefs(), app =>
@@ -147,6 +179,7 @@ namespace Jigglr.Tests
                 prefs.OnlyWhileAppsRunning.Add(self);
                 Expect(PauseKind.None, "Jigglr is on");
 
+                OpenSettings(app); // brings the program's own window to the front
                 prefs.PauseWhenAppsFrontmost.Add(self.ToUpperInvariant());
                 Expect(PauseKind.AppFrontmost, "Paused: " + self.ToUpperInvariant() + " is in front");
             });
