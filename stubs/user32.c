@@ -107,6 +107,21 @@ static unsigned long property(Window w, const char *name, Atom type)
     return value;
 }
 
+/* Sends a 32-bit client message about window w to the window "to". */
+static void send_message(Window to, long mask, Window w, const char *type, long l0, long l1, long l2, long l3)
+{
+    XEvent ev = { 0 };
+    ev.xclient.type = ClientMessage;
+    ev.xclient.window = w;
+    ev.xclient.message_type = XInternAtom(dpy, type, False);
+    ev.xclient.format = 32;
+    ev.xclient.data.l[0] = l0;
+    ev.xclient.data.l[1] = l1;
+    ev.xclient.data.l[2] = l2;
+    ev.xclient.data.l[3] = l3;
+    XSendEvent(dpy, to, False, mask, &ev);
+}
+
 /* A Windows virtual key as an X keycode, 0 when there is none. Function keys go by the PC rule
  * (evdev code + 8), since the default keymap has no keysym for F13 and up. */
 static KeyCode keycode(UINT vk)
@@ -130,18 +145,17 @@ static KeyCode keycode(UINT vk)
 void mouse_event(DWORD flags, DWORD dx, DWORD dy, DWORD data, uintptr_t extra)
 {
     (void)extra;
-    int wheel = (int)data, buttons[3], n = 0;
-    if (flags & MOUSEEVENTF_LEFTDOWN) buttons[n++] = 1;
-    if (flags & MOUSEEVENTF_WHEEL && wheel) buttons[n++] = wheel > 0 ? 4 : 5;
-    if (flags & MOUSEEVENTF_HWHEEL && wheel) buttons[n++] = wheel > 0 ? 7 : 6;
+    int wheel = (int)data;
     if (x_open())
     {
-        for (int i = 0; i < n; i++)
-        {
-            XTestFakeButtonEvent(dpy, buttons[i], True, CurrentTime);
-            if (buttons[i] != 1) XTestFakeButtonEvent(dpy, buttons[i], False, CurrentTime);
-        }
+        if (flags & MOUSEEVENTF_LEFTDOWN) XTestFakeButtonEvent(dpy, 1, True, CurrentTime);
         if (flags & MOUSEEVENTF_LEFTUP) XTestFakeButtonEvent(dpy, 1, False, CurrentTime);
+        if (flags & (MOUSEEVENTF_WHEEL | MOUSEEVENTF_HWHEEL) && wheel)
+        {
+            int button = flags & MOUSEEVENTF_WHEEL ? (wheel > 0 ? 4 : 5) : (wheel > 0 ? 7 : 6);
+            XTestFakeButtonEvent(dpy, button, True, CurrentTime);
+            XTestFakeButtonEvent(dpy, button, False, CurrentTime);
+        }
         x_close();
     }
     fprintf(stderr, "[stand-in] mouse_event(flags=0x%04X, dx=%d, dy=%d, data=%d)\n", flags, (int)dx, (int)dy, wheel);
@@ -238,16 +252,8 @@ BOOL SetForegroundWindow(HWND hwnd)
             w = parent;
         }
         if (managed)
-        {
-            XEvent ev = { 0 };
-            ev.xclient.type = ClientMessage;
-            ev.xclient.window = w;
-            ev.xclient.message_type = XInternAtom(dpy, "_NET_ACTIVE_WINDOW", False);
-            ev.xclient.format = 32;
-            ev.xclient.data.l[0] = 1; /* from an application */
-            ev.xclient.data.l[1] = CurrentTime;
-            XSendEvent(dpy, root, False, SubstructureRedirectMask | SubstructureNotifyMask, &ev);
-        }
+            send_message(root, SubstructureRedirectMask | SubstructureNotifyMask, w, "_NET_ACTIVE_WINDOW",
+                         1 /* from an application */, CurrentTime, 0, 0);
         else
         {
             XRaiseWindow(dpy, w);
@@ -274,17 +280,10 @@ static void deliver(XKeyEvent *key)
     for (int i = 0; i < MAX_HOTKEYS; i++)
     {
         if (!hotkeys[i].used || hotkeys[i].code != key->keycode || hotkeys[i].state != (key->state & MOD_MASKS)) continue;
-        XEvent ev = { 0 };
-        ev.xclient.type = ClientMessage;
-        ev.xclient.window = (Window)(uintptr_t)hotkeys[i].hwnd;
-        ev.xclient.message_type = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
-        ev.xclient.format = 32;
-        ev.xclient.data.l[0] = (long)(uintptr_t)hotkeys[i].hwnd;
-        ev.xclient.data.l[1] = WM_HOTKEY;
-        ev.xclient.data.l[2] = hotkeys[i].id;
-        ev.xclient.data.l[3] = (long)((hotkeys[i].mods & MOD_KEYS) | hotkeys[i].vk << 16);
+        Window w = (Window)(uintptr_t)hotkeys[i].hwnd;
         trap();
-        XSendEvent(dpy, ev.xclient.window, False, NoEventMask, &ev);
+        send_message(w, NoEventMask, w, "_SWF_PostMessageAtom", (long)w, WM_HOTKEY, hotkeys[i].id,
+                     (long)((hotkeys[i].mods & MOD_KEYS) | hotkeys[i].vk << 16));
         untrap();
         fprintf(stderr, "[stand-in] WM_HOTKEY(%d) posted to %p\n", hotkeys[i].id, hotkeys[i].hwnd);
     }
@@ -304,7 +303,6 @@ static void *read_keys(void *unused)
             XNextEvent(dpy, &ev);
             if (ev.type == KeyPress) deliver(&ev.xkey);
         }
-        XFlush(dpy);
         pthread_mutex_unlock(&lock);
     }
     return NULL;
