@@ -144,6 +144,11 @@ namespace Jigglr.Tests
             var prefs = Prefs();
             prefs.StopAtTimeEnabled = true;
             prefs.StopAtMinutes = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
+            // An all-day schedule window must not switch the engine straight back on.
+            prefs.ScheduleEnabled = true;
+            prefs.ScheduleDays = Enumerable.Range(0, 7).ToList();
+            prefs.ScheduleStart = 0;
+            prefs.ScheduleEnd = 1439;
             using var engine = new AwakeEngine(prefs);
             engine.Start(null);
             Assert.True(engine.IsOn);

@@ -61,8 +61,8 @@ namespace Jigglr.Engine
         private bool stateApplied;
         private ExecutionState appliedState;
         /// <summary>
-        /// Set by Stop to the end of the current window, so ApplySchedule does not switch the
-        /// engine straight back on during that window.
+        /// Set by Stop and the daily stop to the end of the current window, so ApplySchedule does
+        /// not switch the engine straight back on during that window.
         /// </summary>
         private DateTime? scheduleSkipUntil;
         private long? lastAutoStopDay;
@@ -196,6 +196,8 @@ namespace Jigglr.Engine
             if (now >= stop && sessionStart < stop)
             {
                 lastAutoStopDay = day;
+                // As with Stop, the schedule waits for the current window to end.
+                if (prefs.ScheduleEnabled && ScheduleLogic.Window(prefs, now) is { } w) scheduleSkipUntil = w.end;
                 IsOn = false;
                 EndDate = null;
                 StartedBySchedule = false;

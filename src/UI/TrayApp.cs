@@ -135,7 +135,12 @@ namespace Jigglr.UI
             // Layout is suspended while every item is cleared and added again, so the strip lays
             // out once at the end.
             menu.SuspendLayout();
+            // The old items and the heading's bold font are disposed, as each build makes new ones.
+            var old = new ToolStripItem[menu.Items.Count];
+            menu.Items.CopyTo(old, 0);
             menu.Items.Clear();
+            if (old.Length > 0) old[0].Font.Dispose();
+            foreach (var item in old) item.Dispose();
 
             // A disabled, bold item serves as a heading that shows the state but cannot be
             // clicked.

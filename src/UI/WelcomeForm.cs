@@ -7,6 +7,7 @@
  * bar keeps them too.
  */
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using Jigglr.Core;
 using Jigglr.Platform;
@@ -95,8 +96,15 @@ namespace Jigglr.UI
         {
             page = p;
             // Clearing and refilling means a revisited page shows the settings as they are now,
-            // not as first drawn.
+            // not as first drawn. The old column is disposed with the logo and the fonts its
+            // controls were given; inherited fonts are the form's own and stay.
+            var old = body.Controls.Cast<Control>().ToList();
+            for (int i = 0; i < old.Count; i++) old.AddRange(old[i].Controls.Cast<Control>());
+            var fonts = old.Select(c => c.Font).Where(f => !ReferenceEquals(f, Font)).ToList();
             body.Controls.Clear();
+            foreach (var box in old.OfType<PictureBox>()) box.Image?.Dispose();
+            old.ForEach(c => c.Dispose());
+            fonts.ForEach(f => f.Dispose());
             var column = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
             body.Controls.Add(column);
             // Back exists only on page 1, and the Next label changes to tell the user that the
