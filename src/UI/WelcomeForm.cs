@@ -1,7 +1,7 @@
 /*
  * Shows the first-run wizard as a two-page modal dialog. One Next button drives it: on page 0 it
  * moves to page 1, and on page 1 it closes the dialog, while Back returns to page 0. Each move
- * calls Show(int), which throws away the body's controls and builds the page again from the
+ * calls ShowPage(int), which throws away the body's controls and builds the page again from the
  * current settings. Choices take effect the moment they are made, the mode through
  * TrayApp.SettingsChanged and sign-in start through Autostart, so closing the window by its title
  * bar keeps them too.
@@ -64,7 +64,7 @@ namespace Jigglr.UI
             };
             next.FlatAppearance.BorderSize = 0;
             // The same button moves on from page 0 and finishes on page 1.
-            next.Click += (_, __) => { if (page == 0) Show(1); else Finish(); };
+            next.Click += (_, __) => { if (page == 0) ShowPage(1); else Finish(); };
             back = new Button
             {
                 AutoSize = true,
@@ -72,7 +72,7 @@ namespace Jigglr.UI
                 Padding = new Padding(8, 4, 8, 4),
                 Text = Localization.Translate("Back", "Terug"),
             };
-            back.Click += (_, __) => Show(0);
+            back.Click += (_, __) => ShowPage(0);
             footer.Controls.Add(next);
             footer.Controls.Add(back);
 
@@ -83,16 +83,14 @@ namespace Jigglr.UI
             Controls.Add(body);
             Controls.Add(footer);
 
-            // Builds page 0 right away; this is the page overload, not Form.Show, so the form
-            // itself is not displayed here.
-            Show(0);
+            // Builds page 0 right away; the form itself is not displayed here.
+            ShowPage(0);
         }
 
         /// <summary>
-        /// Overloads Form.Show with a page number; it only rebuilds the contents and never shows
-        /// the window.
+        /// Rebuilds the contents for page p; it never shows the window.
         /// </summary>
-        void Show(int p)
+        void ShowPage(int p)
         {
             page = p;
             // Clearing and refilling means a revisited page shows the settings as they are now,
@@ -122,7 +120,7 @@ namespace Jigglr.UI
                     Margin = new Padding(0, 4, 0, 8),
                 });
                 column.Controls.Add(Title(Localization.Translate("Welcome to Jigglr", "Welkom bij Jigglr")));
-                column.Controls.Add(Text2(Localization.Translate("Jigglr keeps your PC awake and your status active, right from the system tray.",
+                column.Controls.Add(Subtitle(Localization.Translate("Jigglr keeps your PC awake and your status active, right from the system tray.",
                     "Jigglr houdt je pc wakker en je status actief, gewoon vanuit het systeemvak.")));
                 column.Controls.Add(Feature(Localization.Translate("Lives in the system tray", "Woont in het systeemvak"),
                     Localization.Translate("Click the pointer icon at the bottom right to start or stop. Right-click for more options.",
@@ -138,7 +136,7 @@ namespace Jigglr.UI
             else
             {
                 column.Controls.Add(Title(Localization.Translate("How should Jigglr keep you awake?", "Hoe moet Jigglr je wakker houden?")));
-                column.Controls.Add(Text2(Localization.Translate("You can change this any time in the menu.", "Je kunt dit altijd aanpassen in het menu.")));
+                column.Controls.Add(Subtitle(Localization.Translate("You can change this any time in the menu.", "Je kunt dit altijd aanpassen in het menu.")));
                 // Both radio buttons share the column, so Windows Forms keeps only one checked;
                 // choosing one saves the mode and passes it to the engine at once.
                 column.Controls.Add(Ui.Radio(Localization.Translate("Invisible: only prevent sleep", "Onzichtbaar: alleen slaapstand voorkomen"),
@@ -169,7 +167,7 @@ namespace Jigglr.UI
         }
 
         /// <summary>
-        /// Title and Text2 build on the form's own font, so they follow it; the 440 width keeps
+        /// Title and Subtitle build on the form's own font, so they follow it; the 440 width keeps
         /// them inside the padded body.
         /// </summary>
         Label Title(string t) => new Label
@@ -179,7 +177,7 @@ namespace Jigglr.UI
             Margin = new Padding(0, 4, 0, 6),
         };
 
-        Label Text2(string t) => new Label
+        Label Subtitle(string t) => new Label
         {
             Text = t, AutoSize = true, MaximumSize = new Size(440, 0),
             Font = new Font(Font.FontFamily, 10.5f), ForeColor = Ui.Hint,
