@@ -32,9 +32,8 @@ namespace Jigglr.Core
 
         public static long DayNumber(DateTime date)
         {
-            DateTime d = date.Date;
             // Whole days since DateTime.MinValue, ignoring the time of day.
-            return (long)(d - DateTime.MinValue.Date).TotalDays;
+            return (long)(date.Date - DateTime.MinValue).TotalDays;
         }
 
         public static (DateTime start, DateTime end)? Window(Settings s, DateTime now)
@@ -63,8 +62,8 @@ namespace Jigglr.Core
         {
             // Natural variation spreads the interval by ±25%: 60 gives 45 to 75 seconds; anything
             // below 5 is raised to 5 first.
-            double baseI = Math.Max(5, s.MoveInterval);
-            return s.NaturalVariation ? baseI * (0.75 + rng.NextDouble() * 0.5) : baseI;
+            double baseInterval = Math.Max(5, s.MoveInterval);
+            return s.NaturalVariation ? baseInterval * (0.75 + rng.NextDouble() * 0.5) : baseInterval;
         }
 
         public static string FormatRemaining(TimeSpan t)

@@ -38,7 +38,7 @@ namespace Jigglr.Engine
         /// Can be slightly negative for up to a second, between the end passing and the next Tick
         /// clearing EndDate.
         /// </summary>
-        public TimeSpan? Remaining => EndDate is { } end ? end - DateTime.Now : (TimeSpan?)null;
+        public TimeSpan? Remaining => EndDate is { } end ? end - DateTime.Now : null;
 
         private readonly Settings prefs;
         private readonly Timer timer;
@@ -100,7 +100,7 @@ namespace Jigglr.Engine
             StartedBySchedule = false;
             // Clearing the skip lets the schedule take over again after a later manual Stop.
             scheduleSkipUntil = null;
-            EndDate = duration is { } d ? DateTime.Now + d : (DateTime?)null;
+            EndDate = duration is { } d ? DateTime.Now + d : null;
             BeginSession();
             Tick();
         }
@@ -113,8 +113,8 @@ namespace Jigglr.Engine
         public void Stop()
         {
             // With a 9:00–17:00 window, stopping at 11:00 sets the skip until 17:00.
-            if (prefs.ScheduleEnabled && ScheduleLogic.Window(prefs, DateTime.Now) is var w && w.HasValue)
-                scheduleSkipUntil = w.Value.end;
+            if (prefs.ScheduleEnabled && ScheduleLogic.Window(prefs, DateTime.Now) is { } w)
+                scheduleSkipUntil = w.end;
             IsOn = false;
             EndDate = null;
             StartedBySchedule = false;
@@ -170,9 +170,7 @@ namespace Jigglr.Engine
             }
             else
             {
-                var (kind, app) = CurrentPause(now);
-                Pause = kind;
-                PauseApp = app;
+                (Pause, PauseApp) = CurrentPause(now);
             }
 
             // Paused or off, only Continuous is set, which releases the system and display
@@ -221,8 +219,7 @@ namespace Jigglr.Engine
             }
             if (scheduleSkipUntil is { } skip && now >= skip) scheduleSkipUntil = null;
 
-            var window = ScheduleLogic.Window(prefs, now);
-            if (window is { } w)
+            if (ScheduleLogic.Window(prefs, now) is { } w)
             {
                 // The schedule starts the engine only when it is off and not skipped; EndDate is
                 // the window end, so the end check in Tick also stops it.

@@ -48,8 +48,7 @@ namespace Jigglr.Engine
 
             if (prefs.ClickEnabled)
             {
-                var points = prefs.ClickPoints.ToArray();
-                foreach (var cp in points)
+                foreach (var cp in prefs.ClickPoints.ToArray())
                 {
                     // With natural variation each click lands up to 2 px off the point on each
                     // axis.

@@ -179,10 +179,9 @@ namespace Jigglr.UI
                 (480, Localization.Translate("8 hours", "8 uur")),
             })
             {
-                int m = minutes;
-                // Each handler captures its own copy, so picking "2 hours" calls Start with
-                // TimeSpan.FromMinutes(120).
-                durations.DropDownItems.Add(title, null, (_, __) => Engine.Start(TimeSpan.FromMinutes(m)));
+                // Each handler captures its own iteration's minutes, so picking "2 hours" calls Start
+                // with TimeSpan.FromMinutes(120).
+                durations.DropDownItems.Add(title, null, (_, __) => Engine.Start(TimeSpan.FromMinutes(minutes)));
             }
             durations.DropDownItems.Add(new ToolStripSeparator());
             durations.DropDownItems.Add(Localization.Translate("Until the end of the day", "Tot het einde van de dag"), null, (_, __) => Engine.StartUntilEndOfDay());
